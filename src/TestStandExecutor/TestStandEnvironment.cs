@@ -64,7 +64,11 @@ namespace NationalInstruments.Skyline.TestStandExecutor
 
         public static void ReleaseComResource(object resource)
         {
-            Marshal.FinalReleaseComObject(resource);
+            if (Marshal.IsComObject(resource))
+            {
+                Marshal.FinalReleaseComObject(resource);
+            }
+
             resource = null;
             TSHelper.DoSynchronousGCForCOMObjectDestruction();
         }
