@@ -61,7 +61,14 @@ namespace NationalInstruments.Skyline.TestStandExecutor
                     continue;
                 }
 
-                matchingSequences.UnionWith(GetSequencesInSearchDirectory(searchDirectory, filter));
+                try
+                {
+                    matchingSequences.UnionWith(GetSequencesInSearchDirectory(searchDirectory, filter));
+                }
+                catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
+                {
+                    // Skip search directories that do not exist or cannot be read
+                }
             }
             TestStandEnvironment.ReleaseComResource(searchDirectories);
             return null;

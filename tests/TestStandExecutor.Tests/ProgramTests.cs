@@ -53,6 +53,11 @@ namespace NationalInstruments.Skyline.TestStandExecutor.Tests
 
             (exitCode, output) = Run("list", "Bo*");
             Assert.Equal(new[] { "Board.seq", "Bolt.seq" }, Lines(output));
+
+            Directory.Delete(Path.Combine(_root, "TestSequences"), true);
+            (exitCode, output) = Run("list");
+            Assert.Equal(0, exitCode);
+            Assert.Equal(new[] { "Deployed.seq" }, Lines(output));
         }
 
         [Fact]
