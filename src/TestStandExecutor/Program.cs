@@ -106,15 +106,15 @@ namespace NationalInstruments.Skyline.TestStandExecutor
                 }
 
                 SequenceFinder finder = new SequenceFinder(environment, null);
-                TestStandErrorTuple executionErrorTuple = finder.ListSequences(options.Filter, out HashSet<string> sequences);
+                TestStandErrorTuple listErrorTuple = finder.ListSequences(options.Filter, out HashSet<string> sequences);
                 foreach (var sequence in sequences)
                 {
                     Console.WriteLine(sequence);
                 }
                     
-                if (executionErrorTuple != null)
+                if (listErrorTuple != null)
                 {
-                    Console.WriteLine(executionErrorTuple.ErrorMessage);
+                    Console.WriteLine(listErrorTuple.ErrorMessage);
                     return TestStandExecutorConstants.StatusCodes.Failure;
                 }
             }
